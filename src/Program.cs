@@ -342,7 +342,7 @@ namespace AudioPreview4dj {
             L = allLangs.ContainsKey(currentLang) ? allLangs[currentLang] : allLangs["it"];
             navOpen.Content = T("btn_open"); qDesktop.Content = T("btn_desktop"); qMusic.Content = T("btn_music"); qDown.Content = T("btn_download");
             playpause.Content = playing ? T("btn_pause") : T("btn_play");
-            mid.Content = T("btn_mid"); btnNo.Content = T(""); btnYes.Content = T("btn_yes"); undo.Content = T("btn_undo"); menuBtn.Content = T("btn_menu");
+            mid.Content = T("btn_mid"); btnNo.Content = T("btn_no"); btnYes.Content = T("btn_yes"); undo.Content = T("btn_undo"); menuBtn.Content = T("btn_menu");
             UpdateTally(); if (hints != null) hints.Text = T("hint_keys");
             if (files.Count == 0 && (fname.Text == "Scegli una cartella a sinistra" || fname.Text == T("lbl_choose"))) fname.Text = T("lbl_choose");
             SaveSettings();
