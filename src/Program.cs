@@ -460,7 +460,7 @@ namespace AudioPreview4dj {
             subname.Text = fi.Name;
             time.Text = "0:00 / 0:00"; durMs = 0; hasMedia = false; updating = true; seek.Value = 0; updating = false;
             try { player.Open(new Uri(fi.FullName)); DoPlay(); }
-            catch { fname.Text = fi.Name + "   (non riproducibile)"; playing = false; playpause.Content = T("btn_play"); }
+            catch { fname.Text = fi.Name + "   " + T("msg_cantplay"); playing = false; playpause.Content = T("btn_play"); }
             if (vu != null) vu.Open(fi.FullName);
             SelectCurrent();
         }
@@ -546,9 +546,9 @@ namespace AudioPreview4dj {
                 if (fi < idx) idx--;
                 else if (fi == idx) idx = Math.Min(idx, Math.Max(0, files.Count - 1));
                 RefreshList();
-                if (files.Count > 0 && idx >= 0 && idx < files.Count) LoadCurrent();
+                if (files.Count > 0 && idx >= 0 && idx < files.Count) { if (hasMedia) { pos.Text = T("lbl_track") + " " + (idx + 1) + " / " + files.Count; SelectCurrent(); } else LoadCurrent(); }
                 else ShowDone();
-            } else { MessageBox.Show(T("msg_cantmove"), "Audio Preview"); }
+            } else { MessageBox.Show(T("msg_cantmove"), "Audio Preview"); if (fi == idx) LoadCurrent(); }
         }
         class Entry { public string Kind; public string Path; public int FileIndex; }
         class Hist { public string Type; public string Src; public string Dest; public int Idx; }
@@ -677,7 +677,7 @@ namespace AudioPreview4dj {
             }
             RefreshList();
             if (files.Count > 0) { LoadCurrent(); playpause.Focus(); }
-            else { pos.Text = ""; time.Text = "0:00 / 0:00"; subname.Text = ""; durMs = 0; updating = true; seek.Value = 0; updating = false; fname.Text = T("msg_nofiles"); }
+            else { pos.Text = ""; time.Text = "0:00 / 0:00"; subname.Text = ""; durMs = 0; updating = true; seek.Value = 0; updating = false; fname.Text = T("msg_nofiles"); playing = false; playpause.Content = T("btn_play"); }
             SaveSettings();
         }
         static void GoUp() {
