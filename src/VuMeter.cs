@@ -62,7 +62,7 @@ namespace AudioPreview4dj
                 {
                     // Open and StopFile only publish a path; the reader is swapped here on the
                     // meter thread, so a call from the UI thread never blocks on file I/O.
-                    // Reference comparison is enough because have is always assigned from want.
+                    // Comparing the two paths is enough because have is always assigned from want.
                     bool reopen = want != have;
                     if (reopen)
                     {
@@ -82,16 +82,16 @@ namespace AudioPreview4dj
                             try
                             {
                                 var r = new AudioFileReader(p);
-                                int chv = r.WaveFormat.Channels;
+                                int channels = r.WaveFormat.Channels;
                                 // ~0.05 s of frames per RMS frame, in float samples
-                                int n = (int)(r.WaveFormat.SampleRate * 0.05) * chv;
+                                int n = (int)(r.WaveFormat.SampleRate * 0.05) * channels;
                                 // Floor of 1024 samples keeps a slice meaningful at low rates,
                                 // e.g. 8000 Hz mono gives 400, raised to 1024.
                                 if (n < 1024) n = 1024;
                                 lock (gate)
                                 {
                                     rdr = r;
-                                    ch = chv;
+                                    ch = channels;
                                     buf = new float[n];
                                 }
                             }
@@ -111,10 +111,10 @@ namespace AudioPreview4dj
                                 // Reads advance the reader by only about 0.05 s per 40 ms pass, so
                                 // it drifts from the playhead; it is resynced only past 0.3 s so
                                 // that small drift does not cause a seek on every pass.
-                                if (System.Math.Abs(cur - targetSec) > 0.3)
+                                if (Math.Abs(cur - targetSec) > 0.3)
                                     rdr.CurrentTime = TimeSpan.FromSeconds(targetSec);
                                 int got = rdr.Read(buf, 0, buf.Length);
-                                double sn0 = 0, sn1 = 0; int fn = 0;
+                                double sumL = 0, sumR = 0; int frames = 0;
                                 // Steps one frame at a time and ignores a trailing partial frame,
                                 // so x + 1 stays within what was read.
                                 for (int x = 0; x + ch - 1 < got; x += ch)
@@ -122,12 +122,12 @@ namespace AudioPreview4dj
                                     // Mono feeds the same sample to both sides, so LevelL and
                                     // LevelR match.
                                     float left = buf[x], right = ch > 1 ? buf[x + 1] : buf[x];
-                                    sn0 += left * left; sn1 += right * right; fn++;
+                                    sumL += left * left; sumR += right * right; frames++;
                                 }
-                                if (fn > 0)
+                                if (frames > 0)
                                 {
-                                    levelL = (float)System.Math.Sqrt(sn0 / fn);
-                                    levelR = (float)System.Math.Sqrt(sn1 / fn);
+                                    levelL = (float)Math.Sqrt(sumL / frames);
+                                    levelR = (float)Math.Sqrt(sumR / frames);
                                 }
                                 else { levelL = 0f; levelR = 0f; }
                             }
@@ -154,12 +154,11 @@ namespace AudioPreview4dj
         public void Dispose()
         {
             run = false;
-            var t = th;
-            if (t != null)
+            if (th != null)
             {
                 // Waits at most 400 ms; the loop sleeps 40 ms per pass, so it normally exits in
                 // time and disposes the reader itself.
-                try { t.Join(400); } catch { }
+                try { th.Join(400); } catch { }
             }
         }
     }
