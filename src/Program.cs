@@ -350,7 +350,7 @@ namespace AudioPreview4dj {
 
         // --- SKIN ---
         // field: 0=bg,1=panel,2=btnBg,3=txt,4=dim,5=accent,6=play,7=border,8=NO,9=YES
-        static Color SkinColor(int idx, int field) { string h = skinDefs[idx][field + 1]; byte r = Convert.ToByte(h.Substring(0, 2), 16); byte g = Convert.ToByte(h.Substring(2, 2), 16); byte b = Convert.ToByte(h.Substring(4, 2), 16); return Color.FromRgb(r, g, b); }
+        static Color SkinColor(int skin, int field) { string h = skinDefs[skin][field + 1]; byte r = Convert.ToByte(h.Substring(0, 2), 16); byte g = Convert.ToByte(h.Substring(2, 2), 16); byte b = Convert.ToByte(h.Substring(4, 2), 16); return Color.FromRgb(r, g, b); }
         static SolidColorBrush SkinBrush(int field) { return new SolidColorBrush(SkinColor(skinIdx, field)); }
         static void ApplySkin() {
             Color bg = SkinColor(skinIdx, 0), panel = SkinColor(skinIdx, 1), btnBg = SkinColor(skinIdx, 2), txt = SkinColor(skinIdx, 3), dim = SkinColor(skinIdx, 4), acc = SkinColor(skinIdx, 5), play = SkinColor(skinIdx, 6), bdr = SkinColor(skinIdx, 7), no = SkinColor(skinIdx, 8), yes = SkinColor(skinIdx, 9);
@@ -422,12 +422,12 @@ namespace AudioPreview4dj {
         static string[] GetTags(string full) {
             string ti = null, ar = null;
             try {
-                dynamic folder = shell.NameSpace(Path.GetDirectoryName(full));
-                if (folder == null) return new string[] { null, null };
-                dynamic item = folder.ParseName(Path.GetFileName(full));
+                dynamic dirFolder = shell.NameSpace(Path.GetDirectoryName(full));
+                if (dirFolder == null) return new string[] { null, null };
+                dynamic item = dirFolder.ParseName(Path.GetFileName(full));
                 if (item == null) return new string[] { null, null };
-                if (idxTitle >= 0) { string x = (string)folder.GetDetailsOf(item, idxTitle); if (!string.IsNullOrEmpty(x)) ti = x.Trim(); }
-                if (idxArtist >= 0) { string x = (string)folder.GetDetailsOf(item, idxArtist); if (!string.IsNullOrEmpty(x)) ar = x.Trim(); }
+                if (idxTitle >= 0) { string x = (string)dirFolder.GetDetailsOf(item, idxTitle); if (!string.IsNullOrEmpty(x)) ti = x.Trim(); }
+                if (idxArtist >= 0) { string x = (string)dirFolder.GetDetailsOf(item, idxArtist); if (!string.IsNullOrEmpty(x)) ar = x.Trim(); }
             } catch {}
             return new string[] { ti, ar };
         }
@@ -534,21 +534,21 @@ namespace AudioPreview4dj {
                 DragDropFile(fileIdx, targetPath);
             };
         }
-        static void DragDropFile(int fi, string targetDir) {
-            if (fi < 0 || fi >= files.Count || string.IsNullOrEmpty(targetDir)) return;
-            FileInfo fiInfo = files[fi];
+        static void DragDropFile(int fileIdx, string targetDir) {
+            if (fileIdx < 0 || fileIdx >= files.Count || string.IsNullOrEmpty(targetDir)) return;
+            FileInfo fi = files[fileIdx];
             if (string.Equals(Path.GetFullPath(targetDir), Path.GetFullPath(curDir), StringComparison.OrdinalIgnoreCase)) return;
-            string dest = Path.Combine(targetDir, fiInfo.Name);
-            if (File.Exists(dest)) dest = Path.Combine(targetDir, Path.GetFileNameWithoutExtension(fiInfo.Name) + "_" + Guid.NewGuid().ToString("N").Substring(0, 6) + fiInfo.Extension);
-            if (fi == idx) { hasMedia = false; if (vu != null) vu.StopFile(); player.Stop(); player.Close(); playing = false; playpause.Content = T("btn_play"); }
-            if (MoveWithRetry(fiInfo.FullName, dest)) {
-                files.RemoveAt(fi);
-                if (fi < idx) idx--;
-                else if (fi == idx) idx = Math.Min(idx, Math.Max(0, files.Count - 1));
+            string dest = Path.Combine(targetDir, fi.Name);
+            if (File.Exists(dest)) dest = Path.Combine(targetDir, Path.GetFileNameWithoutExtension(fi.Name) + "_" + Guid.NewGuid().ToString("N").Substring(0, 6) + fi.Extension);
+            if (fileIdx == idx) { hasMedia = false; if (vu != null) vu.StopFile(); player.Stop(); player.Close(); playing = false; playpause.Content = T("btn_play"); }
+            if (MoveWithRetry(fi.FullName, dest)) {
+                files.RemoveAt(fileIdx);
+                if (fileIdx < idx) idx--;
+                else if (fileIdx == idx) idx = Math.Min(idx, Math.Max(0, files.Count - 1));
                 RefreshList();
                 if (files.Count > 0 && idx >= 0 && idx < files.Count) { if (hasMedia) { pos.Text = T("lbl_track") + " " + (idx + 1) + " / " + files.Count; SelectCurrent(); } else LoadCurrent(); }
                 else ShowDone();
-            } else { MessageBox.Show(T("msg_cantmove"), "Audio Preview"); if (fi == idx) LoadCurrent(); }
+            } else { MessageBox.Show(T("msg_cantmove"), "Audio Preview"); if (fileIdx == idx) LoadCurrent(); }
         }
         class Entry { public string Kind; public string Path; public int FileIndex; }
         class Hist { public string Type; public string Src; public string Dest; public int Idx; }
@@ -591,8 +591,8 @@ namespace AudioPreview4dj {
                 lbi.PreviewMouseLeftButtonDown += (s2, e2) => { dragStartPt = e2.GetPosition(fileList); dragSourceIdx = localI; };
                 lbi.PreviewMouseMove += (s2, e2) => {
                     if (e2.LeftButton == MouseButtonState.Pressed && dragSourceIdx == localI) {
-                        Point pos = e2.GetPosition(fileList);
-                        if (Math.Abs(pos.X - dragStartPt.X) > SystemParameters.MinimumHorizontalDragDistance || Math.Abs(pos.Y - dragStartPt.Y) > SystemParameters.MinimumVerticalDragDistance) {
+                        Point pt = e2.GetPosition(fileList);
+                        if (Math.Abs(pt.X - dragStartPt.X) > SystemParameters.MinimumHorizontalDragDistance || Math.Abs(pt.Y - dragStartPt.Y) > SystemParameters.MinimumVerticalDragDistance) {
                             DataObject dob = new DataObject("APFile", localI);
                             DragDrop.DoDragDrop(lbi, dob, DragDropEffects.Move);
                             dragSourceIdx = -1;
@@ -764,21 +764,21 @@ namespace AudioPreview4dj {
             return new System.Windows.Shapes.Path { Stroke = stroke, StrokeThickness = thick, Data = geo };
         }
         static RotateTransform BuildMeter(Canvas canvas) {
-            double cx = 100, cy = 110, outer = 90, tickIn = 80, ledR = 90;
+            double cx = 100, cy = 110, outer = 90, tickIn = 80, needleLen = 90;
             double A1 = -52, A2 = 52;            // escursione totale del VU, pivot a -52 (il angolo della lancetta verso sinistra)
             double redFrom = 22;                // zona rossa dalla lettura "0 VU" in su
-            SolidColorBrush cream = MkBrush(30, 28, 22), red = MkBrush(196, 32, 32);
+            SolidColorBrush ink = MkBrush(30, 28, 22), red = MkBrush(196, 32, 32);
             // sfondo: rettangolo crema (la "finestra" del VU)
             var bg = new Rectangle { Width = 200, Height = 120, Fill = VGrad(Color.FromRgb(245, 241, 226), Color.FromRgb(222, 214, 188)) };
             canvas.Children.Add(bg);
             // arco della scala
-            canvas.Children.Add(ArcPath(cx, cy, A1, A2, outer, cream, 2.5));
+            canvas.Children.Add(ArcPath(cx, cy, A1, A2, outer, ink, 2.5));
             // arco rosso separato dopo la tacca "0 VU"
             canvas.Children.Add(ArcPath(cx, cy, redFrom, A2, outer, red, 4.5));
             // tacche del quadrante (ogni ~6.5°)
             for (double a = A1; a <= A2; a += 6.5) {
                 Point pin = MeterPoint(cx, cy, a, tickIn), pout = MeterPoint(cx, cy, a, outer);
-                var ln = new System.Windows.Shapes.Line { X1 = pin.X, Y1 = pin.Y, X2 = pout.X, Y2 = pout.Y, StrokeThickness = 1.6, Stroke = a >= redFrom ? red : cream };
+                var ln = new System.Windows.Shapes.Line { X1 = pin.X, Y1 = pin.Y, X2 = pout.X, Y2 = pout.Y, StrokeThickness = 1.6, Stroke = a >= redFrom ? red : ink };
                 canvas.Children.Add(ln);
             }
             // etichette numeriche
@@ -786,16 +786,16 @@ namespace AudioPreview4dj {
                                 new { v = "-5", a = -7.0, r = false }, new { v = "-3", a = 4.0, r = false }, new { v = "0", a = 22.0, r = true }, new { v = "+3", a = 44.0, r = true } };
             foreach (var t in ticks) {
                 Point p = MeterPoint(cx, cy, t.a, tickIn - 9);
-                var tb = new TextBlock { Text = (string)t.v, FontSize = 8.5, FontWeight = FontWeights.SemiBold, Foreground = (t.r ? red : cream) };
+                var tb = new TextBlock { Text = (string)t.v, FontSize = 8.5, FontWeight = FontWeights.SemiBold, Foreground = (t.r ? red : ink) };
                 Canvas.SetLeft(tb, p.X - 7); Canvas.SetTop(tb, p.Y - 7); canvas.Children.Add(tb);
             }
             // "VU"
-            var vu = new TextBlock { Text = "VU", FontSize = 14, FontStyle = FontStyles.Italic, FontFamily = new FontFamily("Georgia"), Foreground = cream };
-            Canvas.SetLeft(vu, cx - 10); Canvas.SetTop(vu, cy - 34); canvas.Children.Add(vu);
+            var vuLabel = new TextBlock { Text = "VU", FontSize = 14, FontStyle = FontStyles.Italic, FontFamily = new FontFamily("Georgia"), Foreground = ink };
+            Canvas.SetLeft(vuLabel, cx - 10); Canvas.SetTop(vuLabel, cy - 34); canvas.Children.Add(vuLabel);
             // lancetta (nera, perno in basso al centro del quadrante)
-            var needle = new System.Windows.Shapes.Line { X1 = cx, Y1 = cy, X2 = cx, Y2 = cy - ledR, Stroke = cream, StrokeThickness = 1.7, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round };
+            var needle = new System.Windows.Shapes.Line { X1 = cx, Y1 = cy, X2 = cx, Y2 = cy - needleLen, Stroke = ink, StrokeThickness = 1.7, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round };
             var rot = new RotateTransform(-52, cx, cy); needle.RenderTransform = rot; canvas.Children.Add(needle);
-            var pivot = new System.Windows.Shapes.Ellipse { Width = 12, Height = 12, Fill = cream }; Canvas.SetLeft(pivot, cx - 6); Canvas.SetTop(pivot, cy - 6); canvas.Children.Add(pivot);
+            var pivot = new System.Windows.Shapes.Ellipse { Width = 12, Height = 12, Fill = ink }; Canvas.SetLeft(pivot, cx - 6); Canvas.SetTop(pivot, cy - 6); canvas.Children.Add(pivot);
             var pivotDot = new System.Windows.Shapes.Ellipse { Width = 5, Height = 5, Fill = MkBrush(170, 150, 110) }; Canvas.SetLeft(pivotDot, cx - 2.5); Canvas.SetTop(pivotDot, cy - 2.5); canvas.Children.Add(pivotDot);
             // riflesso
             var gl = new System.Windows.Shapes.Ellipse { Width = 210, Height = 54, Fill = new SolidColorBrush(Color.FromArgb(38, 255, 255, 255)) };
