@@ -386,7 +386,7 @@ namespace AudioPreview4dj {
             win.Dispatcher.BeginInvoke(new Action(() => {
                 var dlg = new OpenFileDialog(); dlg.Filter = "Immagini|*.jpg;*.jpeg;*.png;*.bmp|Tutti|*.*";
                 if (dlg.ShowDialog(win) == true) { skinPhoto = dlg.FileName; ApplySkin(); }
-            }), System.Windows.Threading.DispatcherPriority.Background);
+            }), DispatcherPriority.Background);
         }
 
         // --- angolo lancetta in base all'RMS ---
@@ -778,7 +778,7 @@ namespace AudioPreview4dj {
             // tacche del quadrante (ogni ~6.5°)
             for (double a = A1; a <= A2; a += 6.5) {
                 Point pin = MeterPoint(cx, cy, a, tickIn), pout = MeterPoint(cx, cy, a, outer);
-                var ln = new System.Windows.Shapes.Line { X1 = pin.X, Y1 = pin.Y, X2 = pout.X, Y2 = pout.Y, StrokeThickness = 1.6, Stroke = a >= redFrom ? red : ink };
+                var ln = new Line { X1 = pin.X, Y1 = pin.Y, X2 = pout.X, Y2 = pout.Y, StrokeThickness = 1.6, Stroke = a >= redFrom ? red : ink };
                 canvas.Children.Add(ln);
             }
             // etichette numeriche
@@ -786,19 +786,19 @@ namespace AudioPreview4dj {
                                 new { v = "-5", a = -7.0, r = false }, new { v = "-3", a = 4.0, r = false }, new { v = "0", a = 22.0, r = true }, new { v = "+3", a = 44.0, r = true } };
             foreach (var t in ticks) {
                 Point p = MeterPoint(cx, cy, t.a, tickIn - 9);
-                var tb = new TextBlock { Text = (string)t.v, FontSize = 8.5, FontWeight = FontWeights.SemiBold, Foreground = (t.r ? red : ink) };
+                var tb = new TextBlock { Text = t.v, FontSize = 8.5, FontWeight = FontWeights.SemiBold, Foreground = (t.r ? red : ink) };
                 Canvas.SetLeft(tb, p.X - 7); Canvas.SetTop(tb, p.Y - 7); canvas.Children.Add(tb);
             }
             // "VU"
             var vuLabel = new TextBlock { Text = "VU", FontSize = 14, FontStyle = FontStyles.Italic, FontFamily = new FontFamily("Georgia"), Foreground = ink };
             Canvas.SetLeft(vuLabel, cx - 10); Canvas.SetTop(vuLabel, cy - 34); canvas.Children.Add(vuLabel);
             // lancetta (nera, perno in basso al centro del quadrante)
-            var needle = new System.Windows.Shapes.Line { X1 = cx, Y1 = cy, X2 = cx, Y2 = cy - needleLen, Stroke = ink, StrokeThickness = 1.7, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round };
-            var rot = new RotateTransform(-52, cx, cy); needle.RenderTransform = rot; canvas.Children.Add(needle);
-            var pivot = new System.Windows.Shapes.Ellipse { Width = 12, Height = 12, Fill = ink }; Canvas.SetLeft(pivot, cx - 6); Canvas.SetTop(pivot, cy - 6); canvas.Children.Add(pivot);
-            var pivotDot = new System.Windows.Shapes.Ellipse { Width = 5, Height = 5, Fill = MkBrush(170, 150, 110) }; Canvas.SetLeft(pivotDot, cx - 2.5); Canvas.SetTop(pivotDot, cy - 2.5); canvas.Children.Add(pivotDot);
+            var needle = new Line { X1 = cx, Y1 = cy, X2 = cx, Y2 = cy - needleLen, Stroke = ink, StrokeThickness = 1.7, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round };
+            var rot = new RotateTransform(A1, cx, cy); needle.RenderTransform = rot; canvas.Children.Add(needle);
+            var pivot = new Ellipse { Width = 12, Height = 12, Fill = ink }; Canvas.SetLeft(pivot, cx - 6); Canvas.SetTop(pivot, cy - 6); canvas.Children.Add(pivot);
+            var pivotDot = new Ellipse { Width = 5, Height = 5, Fill = MkBrush(170, 150, 110) }; Canvas.SetLeft(pivotDot, cx - 2.5); Canvas.SetTop(pivotDot, cy - 2.5); canvas.Children.Add(pivotDot);
             // riflesso
-            var gl = new System.Windows.Shapes.Ellipse { Width = 210, Height = 54, Fill = new SolidColorBrush(Color.FromArgb(38, 255, 255, 255)) };
+            var gl = new Ellipse { Width = 210, Height = 54, Fill = new SolidColorBrush(Color.FromArgb(38, 255, 255, 255)) };
             Canvas.SetLeft(gl, -5); Canvas.SetTop(gl, -20); canvas.Children.Add(gl);
             return rot;
         }
@@ -814,14 +814,13 @@ namespace AudioPreview4dj {
             b.Cursor = Cursors.Hand;
             b.HorizontalContentAlignment = HorizontalAlignment.Left;
             string hoverHex = skinDefs[skinIdx][3];
-            var tmpl = (ControlTemplate)XamlReader.Parse(
+            b.Template = (ControlTemplate)XamlReader.Parse(
                 "<ControlTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml' TargetType='Button'>" +
                 "<Border x:Name='bd' Background='Transparent' CornerRadius='6' Padding='12,7'>" +
                 "<ContentPresenter HorizontalAlignment='Left' VerticalAlignment='Center'/>" +
                 "</Border><ControlTemplate.Triggers>" +
                 "<Trigger Property='IsMouseOver' Value='True'><Setter TargetName='bd' Property='Background' Value='#" + hoverHex + "'/></Trigger>" +
                 "</ControlTemplate.Triggers></ControlTemplate>");
-            b.Template = tmpl;
             return b;
         }
         static void AddMenuSep() {
@@ -966,13 +965,10 @@ namespace AudioPreview4dj {
                     DetectColumns();
                     try { vu = new VuMeter(); } catch {}
                     if (args.Length > 1 && vu != null) { vu.Open(args[1]); for (int i = 0; i < 40 && vu.LevelL == 0; i++) { vu.SetState(45, true); Thread.Sleep(100); } }
-                    bool naudioLoadedSelfTest = false;
-                    var selfAssemblies = AppDomain.CurrentDomain.GetAssemblies();
-                    for (int saidx = 0; saidx < selfAssemblies.Length; saidx += 1) {
-                        var a = selfAssemblies[saidx];
-                        if (a.GetName().Name.StartsWith("NAudio")) { naudioLoadedSelfTest = true; break; }
-                    }
-                    File.WriteAllText(log, "OK vu=" + (vu != null) + " naudio=" + naudioLoadedSelfTest + " level=" + (vu != null ? vu.LevelL : 0));
+                    bool naudioLoaded = false;
+                    foreach (var a in AppDomain.CurrentDomain.GetAssemblies())
+                        if (a.GetName().Name.StartsWith("NAudio")) { naudioLoaded = true; break; }
+                    File.WriteAllText(log, "OK vu=" + (vu != null) + " naudio=" + naudioLoaded + " level=" + (vu != null ? vu.LevelL : 0));
                     if (vu != null) vu.Dispose();
                     return;
                 }
